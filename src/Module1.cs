@@ -1,0 +1,388 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal partial class Module1
+{
+    [FixedAddressValueType()]
+    static int domainUninitialized;
+    [FixedAddressValueType()]
+    static bb.i.a vtablesProgress;
+    [FixedAddressValueType()]
+    static bool isDefaultDomain;
+    [FixedAddressValueType()]
+    static bb.i.a nativeProgress;
+    [FixedAddressValueType()]
+    static int domainInitialized;
+    [FixedAddressValueType()]
+    static bb.i.a perProcessProgress;
+    [FixedAddressValueType()]
+    static bb.i.a perAppDomainProgress;
+    [FixedAddressValueType()]
+    static uint appDomainExitListSize;
+    [FixedAddressValueType()]
+    static bb.j currentDomainRoot;
+    [FixedAddressValueType()]
+    static unsafe delegate*<void>* appDomainExitListBegin;
+    [FixedAddressValueType()]
+    static unsafe delegate*<void>* appDomainExitListEnd;
+
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void* GetNativeContext();
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void NativeExit(int code);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern void NativeStartup();
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe sbyte* GetNativeString(e value);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern uint ConvertByteOrder(uint value);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern ushort ConvertByteOrder(ushort value);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void Delete(void* memory);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void NativeExitCleanup();
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void Sleep(uint milliseconds);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void* New(uint size);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void ThrowModuleLoadException(string message, Exception innerException);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void ThrowModuleLoadException(string message);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void NativeTerminate();
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void ThrowNestedModuleLoadException(Exception originalException, Exception nestedException);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void* NewArray(uint size);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void RegisterModuleUninitializer(EventHandler handler);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void NativeAbort();
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int QueryNativeObject(@do* value);
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void DeleteArray(void* memory);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe el* ConstructRemoteSystem(el* system, e5* statusBridge);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void DestructRemoteSystem(el* system);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemInitPeer(el* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, [MarshalAs(UnmanagedType.U1)] bool authSupport, byte* authKey, [MarshalAs(UnmanagedType.U1)] bool altUDPTransport, [MarshalAs(UnmanagedType.U1)] bool voiceSupport, [MarshalAs(UnmanagedType.U1)] bool dataSupport, [MarshalAs(UnmanagedType.U1)] bool slaveSupport, [MarshalAs(UnmanagedType.U1)] bool masterSupport, [MarshalAs(UnmanagedType.U1)] bool consoleAppSupport, [MarshalAs(UnmanagedType.U1)] bool monitorSupport, [MarshalAs(UnmanagedType.U1)] bool csbkSupport, [MarshalAs(UnmanagedType.U1)] bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemStartLinkEstablishment(el* system);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemStopLinkEstablishment(el* system);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemSendDeregistrationToAll(el* system);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe byte* RemoteSystemGetData(el* system, uint* length, bool* flag);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void RemoteSystemGetPeerInfo(el* system, uint* first, uint* second, ushort* port, uint* fourth);
+    [SuppressUnmanagedCodeSecurity()]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemQueryPeer(el* system, uint first, uint second, ushort port, byte kind, ushort* result);
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsSafeForManagedCode()
+    {
+        // True when a5 is all ones, when az is anything other than all ones, or when a5 is any
+        // value other than 0 or 1.
+        return a5 == uint.MaxValue || az != uint.MaxValue || (a5 != 1u && a5 != 0u);
+    }
+    internal static unsafe int DoNothing(void* unsary)
+    {
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsInitialization()
+    {
+        // Both branches require their "done" flag to be unset, so a finished step is never
+        // repeated; the second branch also requires a2 to be zero.
+        return ad() && !bv || ac() && !bx && a2 == 0;
+    }
+    internal static void ResetDomainInitialized()
+    {
+        domainInitialized = 0;
+    }
+    internal static void ResetDomainUninitialized()
+    {
+        domainUninitialized = 0;
+    }
+    internal static void ResetIsDefaultDomain()
+    {
+        isDefaultDomain = false;
+    }
+    internal static void ResetPerProcessProgress()
+    {
+        perProcessProgress = 0;
+    }
+    internal static void ResetNativeProgress()
+    {
+        nativeProgress = 0;
+    }
+    internal static void ResetPerAppDomainProgress()
+    {
+        perAppDomainProgress = 0;
+    }
+    internal static void ResetVtablesProgress()
+    {
+        vtablesProgress = 0;
+    }
+    internal static unsafe void InitializeDefaultAppDomain(bb.m* This)
+    {
+        // The message is stored before the call so that, if aa throws, Initialize can pass this
+        // text to ThrowModuleLoadException.
+        AssignStringRoot((dd*)This, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        aa();
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe void InitializeUninitializer(bb.m* This)
+    {
+        // Stored first so a failure during registration reports this stage rather than an earlier
+        // message.
+        AssignStringRoot((dd*)This, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(new EventHandler(DomainUnload));
+    }
+    internal static void UninitializeAppDomain()
+    {
+        g();
+    }
+    internal static unsafe int UninitializeDefaultDomain(void* unsary)
+    {
+        // j runs before any flag is cleared; NativeExitCleanup runs only when cd is set, and cd
+        // and a2 are reset together so a second call skips it.
+        j();
+        bv = false;
+        if (cd)
+        {
+            NativeExitCleanup();
+            a2 = 0;
+            cd = false;
+        }
+        bx = false;
+        return 0;
+    }
+    [ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [System.Runtime.ConstrainedExecution.PrePrepareMethod()]
+    internal static void DomainUnload(object p0, EventArgs p1)
+    {
+        // The domain must have been initialized, and the exchange lets only the first unload event
+        // through: domainUninitialized goes from 0 to 1 once, and any later call sees 1 and does
+        // nothing.
+        if (domainInitialized != 0 && Interlocked.Exchange(ref domainUninitialized, 1) == 0)
+        {
+            // The decrement result is read before g runs, but r runs only after g, and only for
+            // the caller that brought bz to zero. Example: with two domains counted, bz goes 2 to
+            // 1 here and r is skipped.
+            bool num = Interlocked.Decrement(ref bz) == 0;
+            g();
+            if (num)
+            {
+                r();
+            }
+        }
+    }
+    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [DebuggerStepThrough()]
+    internal unsafe static void Cleanup(bb.m* This, Exception ex)
+    {
+        try
+        {
+            // Undoes the increment made in Initialize. Exceptions raised while cleaning up are
+            // wrapped together with the original exception ex, which is null when the original was
+            // not an Exception.
+            bool num = Interlocked.Decrement(ref bz) == 0;
+            UninitializeAppDomain();
+            if (num)
+            {
+                r();
+            }
+        }
+        catch (Exception ex3)
+        {
+            ThrowNestedModuleLoadException(ex, ex3);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(ex, null);
+        }
+    }
+    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [DebuggerStepThrough()]
+    internal unsafe static void Initialize(bb.m* This)
+    {
+        bool flag = false;
+        // The increment and the flag are set in a finally block so that both happen or neither
+        // does, even if the thread is aborted. Cleanup then runs only when bz was actually raised.
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            AssignStringRoot((dd*)This, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref bz);
+                flag = true;
+            }
+            // If d throws, the message thrown is the string root's latest text, which tells which
+            // stage failed.
+            d(This);
+        }
+        catch (Exception ex)
+        {
+            if (flag)
+            {
+                // The counter is rolled back before the load exception is thrown.
+                Cleanup(This, ex);
+            }
+            ThrowModuleLoadException(GetStringRoot((dd*)This), ex);
+        }
+        catch
+        {
+            if (flag)
+            {
+                Cleanup(This, null);
+            }
+            ThrowModuleLoadException(GetStringRoot((dd*)This), null);
+        }
+    }
+    internal unsafe static bb.m* ConstructLanguageSupport(bb.m* This)
+    {
+        ConstructStringRoot((dd*)This);
+        return This;
+    }
+    internal unsafe static void DestructLanguageSupport(bb.m* This)
+    {
+        DestructStringRoot((dd*)This);
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe dd* ConstructStringRoot(dd* TH)
+    {
+        // An empty normal handle is allocated up front so AssignStringRoot only has to change its
+        // Target. The handle is stored as a 32-bit int, which assumes pointers are 4 bytes.
+        IntPtr value = (IntPtr)GCHandle.Alloc(null);
+        *(int*)TH = value.ToInt32();
+        return TH;
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe void DestructStringRoot(dd* TH)
+    {
+        // The slot is zeroed after Free so a stale handle value is not kept.
+        IntPtr intPtr = new IntPtr(*(int*)TH);
+        ((GCHandle)intPtr).Free();
+        *(int*)TH = 0;
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe dd* AssignStringRoot(dd* TH, string @string)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)TH);
+        GCHandle gCHandle = (GCHandle)intPtr;
+        gCHandle.Target = @string;
+        return TH;
+    }
+    internal static unsafe string GetStringRoot(dd* TH)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)TH);
+        GCHandle gCHandle = (GCHandle)intPtr;
+        return (string)gCHandle.Target;
+    }
+    internal unsafe static void RegisterExitCallback()
+    {
+        a((delegate*<void>)(&n));
+    }
+    [DebuggerStepThrough()]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool EnsureGlobalLock()
+    {
+        if (!p())
+        {
+            q();
+        }
+        return p();
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe int InitializeProcessExitList()
+    {
+        bool flag = default;
+        int result = default;
+        flag = true;
+        result = 0;
+        // Eight-byte slots would fill 128 bytes with 16 entries, so the capacity of 32 assumes
+        // 4-byte function pointers. Begin and end start equal, meaning the list is empty. The
+        // result is 0 if the lock could not be obtained.
+        if (EnsureGlobalLock() == flag)
+        {
+            IntPtr hGlobal = Marshal.AllocHGlobal(128);
+            aj = (delegate*<void>*)hGlobal.ToPointer();
+            ai = aj;
+            ah = 32u;
+            result = 1;
+        }
+        return result;
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe int InitializeAppDomainExitList()
+    {
+        bool flag = default;
+        int result = default;
+        flag = true;
+        // Unlike the process list, this returns 1 even when the lock is not obtained and nothing
+        // is allocated.
+        if (EnsureGlobalLock() == flag)
+        {
+            IntPtr hGlobal = Marshal.AllocHGlobal(128);
+            appDomainExitListBegin = (delegate*<void>*)hGlobal.ToPointer();
+            appDomainExitListEnd = appDomainExitListBegin;
+            appDomainExitListSize = 32u;
+        }
+        result = 1;
+        return result;
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe ValueType GetValueRoot(bb.j* TH)
+    {
+        uint num = (uint)(*(int*)TH);
+        // A zero slot means no handle, so null is returned instead of reading a handle.
+        if (num != 0)
+        {
+            return (ValueType)((GCHandle)(new IntPtr(num))).Target;
+        }
+        return null;
+    }
+    [DebuggerStepThrough()]
+    internal static ModuleHandle GetCurrentModuleHandle()
+    {
+        return typeof(bb.e).Module.ModuleHandle;
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe delegate*<void*> ResolveEntryPoint(delegate*<void*> method)
+    {
+        // The function pointer's value is treated as a metadata token in this module and resolved
+        // to its native entry point.
+        return (delegate*<void*>)GetCurrentModuleHandle().ResolveMethodHandle((int)(void*)method).GetFunctionPointer().ToPointer();
+    }
+    internal static unsafe void RaiseStatusChange(e3* TH, uint eventType, uint eventID, uint peerID)
+    {
+        // The second 4-byte field of the bridge holds a GCHandle to the owning MRemoteSystem,
+        // stored at offset 4.
+        IntPtr intPtr = new IntPtr(*(int*)((byte*)TH + 4));
+        GCHandle gCHandle = (GCHandle)intPtr;
+        ((LEAdaptor.MRemoteSystem)gCHandle.Target).raise_OnStatusChange(eventType, eventID, peerID);
+    }
+    [DebuggerStepThrough()]
+    internal static unsafe void DestructRemoteSystemRoot(en* TH)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)TH);
+        ((GCHandle)intPtr).Free();
+        *(int*)TH = 0;
+    }
+}
