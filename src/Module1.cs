@@ -70,17 +70,17 @@ internal partial class Module1
     [DllImport("libc", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void DeleteArray(void* memory);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe el* ConstructRemoteSystem(el* system, e5* statusBridge);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial el* ConstructRemoteSystem(el* system, e5* statusBridge);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void DestructRemoteSystem(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial void DestructRemoteSystem(el* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemInitPeer(el* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, [MarshalAs(UnmanagedType.U1)] bool authSupport, byte* authKey, [MarshalAs(UnmanagedType.U1)] bool altUDPTransport, [MarshalAs(UnmanagedType.U1)] bool voiceSupport, [MarshalAs(UnmanagedType.U1)] bool dataSupport, [MarshalAs(UnmanagedType.U1)] bool slaveSupport, [MarshalAs(UnmanagedType.U1)] bool masterSupport, [MarshalAs(UnmanagedType.U1)] bool consoleAppSupport, [MarshalAs(UnmanagedType.U1)] bool monitorSupport, [MarshalAs(UnmanagedType.U1)] bool csbkSupport, [MarshalAs(UnmanagedType.U1)] bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemInitPeer(el* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, [MarshalAs(UnmanagedType.U1)] bool authSupport, byte* authKey, [MarshalAs(UnmanagedType.U1)] bool altUDPTransport, [MarshalAs(UnmanagedType.U1)] bool voiceSupport, [MarshalAs(UnmanagedType.U1)] bool dataSupport, [MarshalAs(UnmanagedType.U1)] bool slaveSupport, [MarshalAs(UnmanagedType.U1)] bool masterSupport, [MarshalAs(UnmanagedType.U1)] bool consoleAppSupport, [MarshalAs(UnmanagedType.U1)] bool monitorSupport, [MarshalAs(UnmanagedType.U1)] bool csbkSupport, [MarshalAs(UnmanagedType.U1)] bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemStartLinkEstablishment(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStartLinkEstablishment(el* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemStopLinkEstablishment(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStopLinkEstablishment(el* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemSendDeregistrationToAll(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemSendDeregistrationToAll(el* system);
     [SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe byte* RemoteSystemGetData(el* system, uint* length, bool* flag);
     [SuppressUnmanagedCodeSecurity()]
