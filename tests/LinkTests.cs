@@ -43,6 +43,14 @@ public sealed class LinkTests : IDisposable
         return system.Open(1, LocalID, localPort, Loopback, RepeaterPort, 3, key);
     }
 
+    // Opens the link to a repeater with the same key, and waits for its answer.
+    void OpenRegistered(byte[] key)
+    {
+        StartRepeater(key);
+        Assert.Equal(0, Open(key));
+        Assert.Equal(Registered, NextStatus());
+    }
+
     (uint, uint, uint) NextStatus()
     {
         Assert.True(statuses.TryTake(out (uint, uint, uint) status, 5000), "no status change came");
@@ -66,9 +74,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public void Open_IsAnsweredWithTheRepeatersID()
     {
-        StartRepeater(null);
-        Assert.Equal(0, Open(null));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(null);
         Assert.Contains("registration request from peer 7: localType 1, systemID 3, flags 0x000, stateStatus 1, signalingMode 0, slot1Config 0, slot2Config 0", repeaterLog.ToString());
     }
 
@@ -85,9 +91,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public void SendDeregistrationToAll_IsAnswered_AndTheSystemStaysDeregistered()
     {
-        StartRepeater(Key);
-        Assert.Equal(0, Open(Key));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(Key);
         Assert.Equal(0, system.SendDeregistrationToAll());
         Assert.Equal(Deregistered, NextStatus());
         Assert.Contains("deregistration request from peer 7", repeaterLog.ToString());
@@ -98,9 +102,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public void StopLinkEstablishment_FreesThePort_AndStartRegistersAgain()
     {
-        StartRepeater(null);
-        Assert.Equal(0, Open(null));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(null);
         Assert.Equal(0, system.StopLinkEstablishment());
         AssertPortFree(localPort);
         Assert.Equal(0, system.StartLinkEstablishment());
@@ -110,9 +112,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public void Close_DeregistersAndFreesThePort()
     {
-        StartRepeater(null);
-        Assert.Equal(0, Open(null));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(null);
         Assert.Equal(0, system.Close());
         Assert.Equal(Deregistered, NextStatus());
         AssertPortFree(localPort);
@@ -125,9 +125,7 @@ public sealed class LinkTests : IDisposable
         StatusChangeHandler removed = (eventType, eventID, peerID) => calls++;
         system.OnStatusChange += removed;
         system.OnStatusChange -= removed;
-        StartRepeater(null);
-        Assert.Equal(0, Open(null));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(null);
         // Stopping waits for the link's thread, so every handler that was to run has run.
         Assert.Equal(0, system.StopLinkEstablishment());
         Assert.Equal(0, calls);
@@ -136,9 +134,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public void Dispose_EndsTheLink()
     {
-        StartRepeater(null);
-        Assert.Equal(0, Open(null));
-        Assert.Equal(Registered, NextStatus());
+        OpenRegistered(null);
         system.Dispose();
         system = null;
         AssertPortFree(localPort);
