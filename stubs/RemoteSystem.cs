@@ -32,9 +32,8 @@ internal partial class Module1
 
     public static unsafe partial void DestructRemoteSystem(el* system)
     {
-        GCHandle handle = (GCHandle)new IntPtr(*(int*)system);
-        ((RemoteSystem)handle.Target).StopLinkEstablishment();
-        handle.Free();
+        RemoteSystem.Of(system).StopLinkEstablishment();
+        ((GCHandle)new IntPtr(*(int*)system)).Free();
         *(int*)system = 0;
     }
 
