@@ -136,6 +136,8 @@ public sealed class LinkTests : IDisposable
     {
         OpenRegistered(null);
         system.Dispose();
+        // A second Dispose, as IDisposable allows, frees nothing again.
+        system.Dispose();
         system = null;
         AssertPortFree(localPort);
     }

@@ -202,8 +202,11 @@ public class MRemoteSystem : IDisposable
                 {
                     Module1.DestructRemoteSystem(ptr);
                     Module1.Delete(ptr);
+                    nativeSystem = null;
                 }
+                // Nulled so that a second Dispose finds nothing left to free.
                 Module1.Delete((void*)statusBridge);
+                statusBridge = null;
             }
         }
     }
