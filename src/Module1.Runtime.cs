@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Runtime.InteropServices;
+using CrtImplementationDetails;
 
 // The members of the module's runtime plumbing that Module1.cs reads. This build has no native
 // or per-process initializers, so the plumbing only keeps its exit lists and its flags.
@@ -102,7 +103,7 @@ internal partial class Module1
     }
 
     // The stages of Initialize; each stage stores its own failure message first.
-    static unsafe void d(bb.m* This)
+    static unsafe void d(LanguageSupport* This)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
@@ -116,7 +117,7 @@ internal partial class Module1
 
     // Builds the status bridge for owner: RaiseStatusChange reads the owner back from the GCHandle
     // that is kept as a 4-byte int at offset 4.
-    internal static unsafe e3* a(e3* bridge, LEAdaptor.MRemoteSystem owner)
+    internal static unsafe StatusBridge* a(StatusBridge* bridge, LEAdaptor.MRemoteSystem owner)
     {
         *(int*)((byte*)bridge + 4) = ((IntPtr)GCHandle.Alloc(owner)).ToInt32();
         return bridge;

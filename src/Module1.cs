@@ -5,27 +5,28 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
     [FixedAddressValueType()]
     static int domainUninitialized;
     [FixedAddressValueType()]
-    static bb.i.a vtablesProgress;
+    static Progress.State vtablesProgress;
     [FixedAddressValueType()]
     static bool isDefaultDomain;
     [FixedAddressValueType()]
-    static bb.i.a nativeProgress;
+    static Progress.State nativeProgress;
     [FixedAddressValueType()]
     static int domainInitialized;
     [FixedAddressValueType()]
-    static bb.i.a perProcessProgress;
+    static Progress.State perProcessProgress;
     [FixedAddressValueType()]
-    static bb.i.a perAppDomainProgress;
+    static Progress.State perAppDomainProgress;
     [FixedAddressValueType()]
     static uint appDomainExitListSize;
     [FixedAddressValueType()]
-    static bb.j currentDomainRoot;
+    static ValueRoot currentDomainRoot;
     [FixedAddressValueType()]
     static unsafe delegate*<void>* appDomainExitListBegin;
     [FixedAddressValueType()]
@@ -38,7 +39,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern void NativeStartup();
     [DllImport("libc", EntryPoint = "inet_ntoa", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe sbyte* GetNativeString(e value);
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe sbyte* GetNativeString(in_addr value);
     [DllImport("libc", EntryPoint = "htonl", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.Unmanaged)] public static extern uint ConvertByteOrder(uint value);
     [DllImport("libc", EntryPoint = "htons", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity()]
@@ -66,27 +67,27 @@ internal partial class Module1
     [DllImport("libc", EntryPoint = "abort", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.Unmanaged)] public static extern void NativeAbort();
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int QueryNativeObject(@do* value);
+    [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int QueryNativeObject(NativeObject* value);
     [DllImport("libc", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity()]
     [MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void DeleteArray(void* memory);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial el* ConstructRemoteSystem(el* system, e5* statusBridge);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial NativeRemoteSystem* ConstructRemoteSystem(NativeRemoteSystem* system, StatusListener* statusBridge);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial void DestructRemoteSystem(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial void DestructRemoteSystem(NativeRemoteSystem* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemInitPeer(el* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, [MarshalAs(UnmanagedType.U1)] bool authSupport, byte* authKey, [MarshalAs(UnmanagedType.U1)] bool altUDPTransport, [MarshalAs(UnmanagedType.U1)] bool voiceSupport, [MarshalAs(UnmanagedType.U1)] bool dataSupport, [MarshalAs(UnmanagedType.U1)] bool slaveSupport, [MarshalAs(UnmanagedType.U1)] bool masterSupport, [MarshalAs(UnmanagedType.U1)] bool consoleAppSupport, [MarshalAs(UnmanagedType.U1)] bool monitorSupport, [MarshalAs(UnmanagedType.U1)] bool csbkSupport, [MarshalAs(UnmanagedType.U1)] bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemInitPeer(NativeRemoteSystem* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, [MarshalAs(UnmanagedType.U1)] bool authSupport, byte* authKey, [MarshalAs(UnmanagedType.U1)] bool altUDPTransport, [MarshalAs(UnmanagedType.U1)] bool voiceSupport, [MarshalAs(UnmanagedType.U1)] bool dataSupport, [MarshalAs(UnmanagedType.U1)] bool slaveSupport, [MarshalAs(UnmanagedType.U1)] bool masterSupport, [MarshalAs(UnmanagedType.U1)] bool consoleAppSupport, [MarshalAs(UnmanagedType.U1)] bool monitorSupport, [MarshalAs(UnmanagedType.U1)] bool csbkSupport, [MarshalAs(UnmanagedType.U1)] bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStartLinkEstablishment(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStartLinkEstablishment(NativeRemoteSystem* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStopLinkEstablishment(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemStopLinkEstablishment(NativeRemoteSystem* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemSendDeregistrationToAll(el* system);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static unsafe partial int RemoteSystemSendDeregistrationToAll(NativeRemoteSystem* system);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe byte* RemoteSystemGetData(el* system, uint* length, bool* flag);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe byte* RemoteSystemGetData(NativeRemoteSystem* system, uint* length, bool* flag);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void RemoteSystemGetPeerInfo(el* system, uint* first, uint* second, ushort* port, uint* fourth);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe void RemoteSystemGetPeerInfo(NativeRemoteSystem* system, uint* first, uint* second, ushort* port, uint* fourth);
     [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemQueryPeer(el* system, uint first, uint second, ushort port, byte kind, ushort* result);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)] public static extern unsafe int RemoteSystemQueryPeer(NativeRemoteSystem* system, uint first, uint second, ushort port, byte kind, ushort* result);
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
@@ -135,19 +136,19 @@ internal partial class Module1
     {
         vtablesProgress = 0;
     }
-    internal static unsafe void InitializeDefaultAppDomain(bb.m* This)
+    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* This)
     {
         // The message is stored before the call so that, if aa throws, Initialize can pass this
         // text to ThrowModuleLoadException.
-        AssignStringRoot((dd*)This, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        AssignStringRoot((StringRoot*)This, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         aa();
     }
     [DebuggerStepThrough()]
-    internal static unsafe void InitializeUninitializer(bb.m* This)
+    internal static unsafe void InitializeUninitializer(LanguageSupport* This)
     {
         // Stored first so a failure during registration reports this stage rather than an earlier
         // message.
-        AssignStringRoot((dd*)This, "The C++ module failed to load during registration for the unload events.\n");
+        AssignStringRoot((StringRoot*)This, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
     internal static void UninitializeAppDomain()
@@ -191,7 +192,7 @@ internal partial class Module1
     }
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [DebuggerStepThrough()]
-    internal unsafe static void Cleanup(bb.m* This, Exception ex)
+    internal unsafe static void Cleanup(LanguageSupport* This, Exception ex)
     {
         try
         {
@@ -216,7 +217,7 @@ internal partial class Module1
     }
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [DebuggerStepThrough()]
-    internal unsafe static void Initialize(bb.m* This)
+    internal unsafe static void Initialize(LanguageSupport* This)
     {
         bool flag = false;
         // The increment and the flag are set in a finally block so that both happen or neither
@@ -224,7 +225,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            AssignStringRoot((dd*)This, "The C++ module failed to load.\n");
+            AssignStringRoot((StringRoot*)This, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -245,7 +246,7 @@ internal partial class Module1
                 // The counter is rolled back before the load exception is thrown.
                 Cleanup(This, ex);
             }
-            ThrowModuleLoadException(GetStringRoot((dd*)This), ex);
+            ThrowModuleLoadException(GetStringRoot((StringRoot*)This), ex);
         }
         catch
         {
@@ -253,20 +254,20 @@ internal partial class Module1
             {
                 Cleanup(This, null);
             }
-            ThrowModuleLoadException(GetStringRoot((dd*)This), null);
+            ThrowModuleLoadException(GetStringRoot((StringRoot*)This), null);
         }
     }
-    internal unsafe static bb.m* ConstructLanguageSupport(bb.m* This)
+    internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* This)
     {
-        ConstructStringRoot((dd*)This);
+        ConstructStringRoot((StringRoot*)This);
         return This;
     }
-    internal unsafe static void DestructLanguageSupport(bb.m* This)
+    internal unsafe static void DestructLanguageSupport(LanguageSupport* This)
     {
-        DestructStringRoot((dd*)This);
+        DestructStringRoot((StringRoot*)This);
     }
     [DebuggerStepThrough()]
-    internal static unsafe dd* ConstructStringRoot(dd* TH)
+    internal static unsafe StringRoot* ConstructStringRoot(StringRoot* TH)
     {
         // An empty normal handle is allocated up front so AssignStringRoot only has to change its
         // Target. The handle is stored as a 32-bit int, which assumes pointers are 4 bytes.
@@ -275,7 +276,7 @@ internal partial class Module1
         return TH;
     }
     [DebuggerStepThrough()]
-    internal static unsafe void DestructStringRoot(dd* TH)
+    internal static unsafe void DestructStringRoot(StringRoot* TH)
     {
         // The slot is zeroed after Free so a stale handle value is not kept.
         IntPtr intPtr = new IntPtr(*(int*)TH);
@@ -283,14 +284,14 @@ internal partial class Module1
         *(int*)TH = 0;
     }
     [DebuggerStepThrough()]
-    internal static unsafe dd* AssignStringRoot(dd* TH, string @string)
+    internal static unsafe StringRoot* AssignStringRoot(StringRoot* TH, string @string)
     {
         IntPtr intPtr = new IntPtr(*(int*)TH);
         GCHandle gCHandle = (GCHandle)intPtr;
         gCHandle.Target = @string;
         return TH;
     }
-    internal static unsafe string GetStringRoot(dd* TH)
+    internal static unsafe string GetStringRoot(StringRoot* TH)
     {
         IntPtr intPtr = new IntPtr(*(int*)TH);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -349,7 +350,7 @@ internal partial class Module1
         return result;
     }
     [DebuggerStepThrough()]
-    internal static unsafe ValueType GetValueRoot(bb.j* TH)
+    internal static unsafe ValueType GetValueRoot(ValueRoot* TH)
     {
         uint num = (uint)(*(int*)TH);
         // A zero slot means no handle, so null is returned instead of reading a handle.
@@ -362,7 +363,7 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal static ModuleHandle GetCurrentModuleHandle()
     {
-        return typeof(bb.e).Module.ModuleHandle;
+        return typeof(ThisModule).Module.ModuleHandle;
     }
     [DebuggerStepThrough()]
     internal static unsafe delegate*<void*> ResolveEntryPoint(delegate*<void*> method)
@@ -371,7 +372,7 @@ internal partial class Module1
         // to its native entry point.
         return (delegate*<void*>)GetCurrentModuleHandle().ResolveMethodHandle((int)(void*)method).GetFunctionPointer().ToPointer();
     }
-    internal static unsafe void RaiseStatusChange(e3* TH, uint eventType, uint eventID, uint peerID)
+    internal static unsafe void RaiseStatusChange(StatusBridge* TH, uint eventType, uint eventID, uint peerID)
     {
         // The second 4-byte field of the bridge holds a GCHandle to the owning MRemoteSystem,
         // stored at offset 4.
@@ -380,7 +381,7 @@ internal partial class Module1
         ((LEAdaptor.MRemoteSystem)gCHandle.Target).raise_OnStatusChange(eventType, eventID, peerID);
     }
     [DebuggerStepThrough()]
-    internal static unsafe void DestructRemoteSystemRoot(en* TH)
+    internal static unsafe void DestructRemoteSystemRoot(RemoteSystemRoot* TH)
     {
         IntPtr intPtr = new IntPtr(*(int*)TH);
         ((GCHandle)intPtr).Free();

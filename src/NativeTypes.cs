@@ -5,70 +5,70 @@ using System.Runtime.InteropServices;
 
 // The status bridge: offset 4 holds a GCHandle to the owning MRemoteSystem.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct e3
+internal struct StatusBridge
 {
 }
 
 // The listener that the remote system is handed: the same bridge.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct e5
+internal struct StatusListener
 {
 }
 
 // The remote system's block.
 [StructLayout(LayoutKind.Sequential, Size = 464)]
-internal struct el
+internal struct NativeRemoteSystem
 {
 }
 
 // A GCHandle to an MRemoteSystem, kept as a 4-byte int.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct en
+internal struct RemoteSystemRoot
 {
 }
 
 // A GCHandle to a string, kept as a 4-byte int.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct dd
+internal struct StringRoot
 {
 }
 
-// An IPv4 address.
+// An IPv4 address, as inet_ntoa takes it.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct e
+internal struct in_addr
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct @do
+internal struct NativeObject
 {
 }
 
-namespace bb
+namespace CrtImplementationDetails
 {
-    internal struct i
+    internal struct Progress
     {
         // The progress of an initialization stage.
-        internal enum a
+        internal enum State
         {
             NotStarted
         }
     }
 
-    // The language-support block: its first 4 bytes are a dd, the string root.
+    // The language-support block: its first 4 bytes are a StringRoot.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct m
+    internal struct LanguageSupport
     {
     }
 
     // A GCHandle to a boxed value, kept as a 4-byte int.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct j
+    internal struct ValueRoot
     {
     }
 
     // A type of this module, for its module handle.
-    internal struct e
+    internal struct ThisModule
     {
     }
 }

@@ -22,7 +22,7 @@ using System.Threading;
 
 internal partial class Module1
 {
-    public static unsafe partial el* ConstructRemoteSystem(el* system, e5* statusBridge)
+    public static unsafe partial NativeRemoteSystem* ConstructRemoteSystem(NativeRemoteSystem* system, StatusListener* statusBridge)
     {
         // The state is kept as a GCHandle in the block's first 4 bytes, as the module keeps its
         // other handles.
@@ -30,29 +30,29 @@ internal partial class Module1
         return system;
     }
 
-    public static unsafe partial void DestructRemoteSystem(el* system)
+    public static unsafe partial void DestructRemoteSystem(NativeRemoteSystem* system)
     {
         RemoteSystem.Of(system).StopLinkEstablishment();
         ((GCHandle)new IntPtr(*(int*)system)).Free();
         *(int*)system = 0;
     }
 
-    public static unsafe partial int RemoteSystemInitPeer(el* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, bool authSupport, byte* authKey, bool altUDPTransport, bool voiceSupport, bool dataSupport, bool slaveSupport, bool masterSupport, bool consoleAppSupport, bool monitorSupport, bool csbkSupport, bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config)
+    public static unsafe partial int RemoteSystemInitPeer(NativeRemoteSystem* system, byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemID, bool authSupport, byte* authKey, bool altUDPTransport, bool voiceSupport, bool dataSupport, bool slaveSupport, bool masterSupport, bool consoleAppSupport, bool monitorSupport, bool csbkSupport, bool remoteProgramSupport, byte stateStatus, byte signalingMode, byte slot1Config, byte slot2Config)
     {
         return RemoteSystem.Of(system).InitPeer(localID, localPort, ConvertByteOrder(remoteIPAddress), remotePort, LinkWire.Registration(localType, systemID, new[] { altUDPTransport, voiceSupport, dataSupport, slaveSupport, masterSupport, consoleAppSupport, monitorSupport, csbkSupport, remoteProgramSupport }, stateStatus, signalingMode, slot1Config, slot2Config), authSupport, authKey);
     }
 
-    public static unsafe partial int RemoteSystemStartLinkEstablishment(el* system)
+    public static unsafe partial int RemoteSystemStartLinkEstablishment(NativeRemoteSystem* system)
     {
         return RemoteSystem.Of(system).StartLinkEstablishment();
     }
 
-    public static unsafe partial int RemoteSystemStopLinkEstablishment(el* system)
+    public static unsafe partial int RemoteSystemStopLinkEstablishment(NativeRemoteSystem* system)
     {
         return RemoteSystem.Of(system).StopLinkEstablishment();
     }
 
-    public static unsafe partial int RemoteSystemSendDeregistrationToAll(el* system)
+    public static unsafe partial int RemoteSystemSendDeregistrationToAll(NativeRemoteSystem* system)
     {
         return RemoteSystem.Of(system).SendDeregistrationToAll();
     }
@@ -75,7 +75,7 @@ internal sealed unsafe class RemoteSystem
     const int ResendMilliseconds = 1000;
     const int PollMicroseconds = 100000;
 
-    readonly e5* statusBridge;
+    readonly StatusListener* statusBridge;
     readonly object sync = new object();
     readonly Dictionary<uint, IPEndPoint> peers = new Dictionary<uint, IPEndPoint>();
     uint localID;
@@ -87,12 +87,12 @@ internal sealed unsafe class RemoteSystem
     Thread thread;
     bool deregistered;
 
-    public RemoteSystem(e5* statusBridge)
+    public RemoteSystem(StatusListener* statusBridge)
     {
         this.statusBridge = statusBridge;
     }
 
-    public static RemoteSystem Of(el* system)
+    public static RemoteSystem Of(NativeRemoteSystem* system)
     {
         return (RemoteSystem)((GCHandle)new IntPtr(*(int*)system)).Target;
     }
@@ -271,7 +271,7 @@ internal sealed unsafe class RemoteSystem
             // Raised outside the lock, so that a handler may call back into the link.
             if (eventID != 0)
             {
-                Module1.RaiseStatusChange((e3*)statusBridge, EventTypePeer, eventID, peerID);
+                Module1.RaiseStatusChange((StatusBridge*)statusBridge, EventTypePeer, eventID, peerID);
             }
         }
     }

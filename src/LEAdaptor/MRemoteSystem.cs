@@ -9,9 +9,9 @@ namespace LEAdaptor;
 /// </summary>
 public class MRemoteSystem : IDisposable
 {
-    private unsafe el* nativeSystem;
+    private unsafe NativeRemoteSystem* nativeSystem;
 
-    private unsafe e5* statusBridge;
+    private unsafe StatusListener* statusBridge;
 
     private StatusChangeHandler statusChangeHandler;
 
@@ -20,8 +20,8 @@ public class MRemoteSystem : IDisposable
         // If the allocation returns null, bridge stays null and that null is passed on to
         // ConstructRemoteSystem. The finally block frees the raw memory only when construction
         // threw.
-        e3* bridgeMemory = (e3*)Module1.New(8u);
-        e3* bridge = null;
+        StatusBridge* bridgeMemory = (StatusBridge*)Module1.New(8u);
+        StatusBridge* bridge = null;
         bool bridgeConstructed = false;
         try
         {
@@ -38,12 +38,12 @@ public class MRemoteSystem : IDisposable
                 Module1.Delete(bridgeMemory);
             }
         }
-        statusBridge = (e5*)bridge;
+        statusBridge = (StatusListener*)bridge;
 
         // A 464-byte block that ConstructRemoteSystem builds in place. If construction throws, the
         // block is freed and the exception propagates, leaving the bridge allocated.
-        el* systemMemory = (el*)Module1.New(464u);
-        el* system = null;
+        NativeRemoteSystem* systemMemory = (NativeRemoteSystem*)Module1.New(464u);
+        NativeRemoteSystem* system = null;
         bool systemConstructed = false;
         try
         {
@@ -65,7 +65,7 @@ public class MRemoteSystem : IDisposable
 
     private unsafe void ReleaseNative()
     {
-        el* ptr = nativeSystem;
+        NativeRemoteSystem* ptr = nativeSystem;
         if (ptr != null)
         {
             Module1.DestructRemoteSystem(ptr);
@@ -197,7 +197,7 @@ public class MRemoteSystem : IDisposable
             // undisposed instance keeps its native blocks.
             if (disposing)
             {
-                el* ptr = nativeSystem;
+                NativeRemoteSystem* ptr = nativeSystem;
                 if (ptr != null)
                 {
                     Module1.DestructRemoteSystem(ptr);
