@@ -8,63 +8,63 @@ using CrtImplementationDetails;
 internal partial class Module1
 {
     // All ones until the native startup sets them, which IsSafeForManagedCode reads as safe.
-    static uint a5 = uint.MaxValue;
-    static uint az = uint.MaxValue;
+    static uint nativeDllMainReason = uint.MaxValue;
+    static uint nativeVcclritReason = uint.MaxValue;
     // Native startup state: 0 = not started.
-    static int a2;
-    static bool bv;
-    static bool bx;
-    static bool cd;
+    static int nativeStartupState;
+    static bool initializedPerProcess;
+    static bool initializedNative;
+    static bool initializedNativeFromCctor;
     // The number of initialized domains.
-    static int bz;
+    static int domainCount;
     // The process exit list: begin, end and capacity.
-    static unsafe delegate*<void>* aj;
-    static unsafe delegate*<void>* ai;
-    static uint ah;
+    static unsafe delegate*<void>* processExitListBegin;
+    static unsafe delegate*<void>* processExitListEnd;
+    static uint processExitListSize;
     static object globalLock;
 
     // Whether per-process initializers exist.
-    static bool ad()
+    static bool HasPerProcessInitializers()
     {
         return false;
     }
 
     // Whether native initializers exist.
-    static bool ac()
+    static bool HasNativeInitializers()
     {
         return false;
     }
 
-    static bool p()
+    static bool IsGlobalLockInitialized()
     {
         return globalLock != null;
     }
 
-    static void q()
+    static void InitializeGlobalLock()
     {
         Interlocked.CompareExchange(ref globalLock, new object(), null);
     }
 
     // Appends to the process exit list, which is made on first use.
-    static unsafe void a(delegate*<void> function)
+    static unsafe void AppendToProcessExitList(delegate*<void> function)
     {
-        if (aj == null)
+        if (processExitListBegin == null)
         {
             InitializeProcessExitList();
         }
         lock (globalLock)
         {
-            *ai = function;
-            ai++;
+            *processExitListEnd = function;
+            processExitListEnd++;
         }
     }
 
-    static unsafe void j()
+    static unsafe void RunProcessExitList()
     {
-        RunExitList(ref aj, ref ai);
+        RunExitList(ref processExitListBegin, ref processExitListEnd);
     }
 
-    static unsafe void g()
+    static unsafe void RunAppDomainExitList()
     {
         RunExitList(ref appDomainExitListBegin, ref appDomainExitListEnd);
     }
@@ -86,24 +86,24 @@ internal partial class Module1
         end = null;
     }
 
-    static unsafe void r()
+    static unsafe void UninitializeDefaultDomain()
     {
         UninitializeDefaultDomain(null);
     }
 
-    static void aa()
+    static void InitializeDefaultDomain()
     {
         InitializeProcessExitList();
     }
 
     // The exit callback that RegisterExitCallback registers.
-    static void n()
+    static void ExitCallback()
     {
-        g();
+        RunAppDomainExitList();
     }
 
     // The stages of Initialize; each stage stores its own failure message first.
-    static unsafe void d(LanguageSupport* This)
+    static unsafe void InitializeStages(LanguageSupport* This)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
@@ -117,7 +117,7 @@ internal partial class Module1
 
     // Builds the status bridge for owner: RaiseStatusChange reads the owner back from the GCHandle
     // that is kept as a 4-byte int at offset 4.
-    internal static unsafe StatusBridge* a(StatusBridge* bridge, LEAdaptor.MRemoteSystem owner)
+    internal static unsafe StatusBridge* ConstructStatusBridge(StatusBridge* bridge, LEAdaptor.MRemoteSystem owner)
     {
         *(int*)((byte*)bridge + 4) = ((IntPtr)GCHandle.Alloc(owner)).ToInt32();
         return bridge;

@@ -92,9 +92,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {
-        // True when a5 is all ones, when az is anything other than all ones, or when a5 is any
-        // value other than 0 or 1.
-        return a5 == uint.MaxValue || az != uint.MaxValue || (a5 != 1u && a5 != 0u);
+        // True when nativeDllMainReason is all ones, when nativeVcclritReason is anything other than
+        // all ones, or when nativeDllMainReason is any value other than 0 or 1.
+        return nativeDllMainReason == uint.MaxValue || nativeVcclritReason != uint.MaxValue || (nativeDllMainReason != 1u && nativeDllMainReason != 0u);
     }
     internal static unsafe int DoNothing(void* unsary)
     {
@@ -105,8 +105,8 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         // Both branches require their "done" flag to be unset, so a finished step is never
-        // repeated; the second branch also requires a2 to be zero.
-        return ad() && !bv || ac() && !bx && a2 == 0;
+        // repeated; the second branch also requires nativeStartupState to be zero.
+        return HasPerProcessInitializers() && !initializedPerProcess || HasNativeInitializers() && !initializedNative && nativeStartupState == 0;
     }
     internal static void ResetDomainInitialized()
     {
@@ -138,10 +138,10 @@ internal partial class Module1
     }
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* This)
     {
-        // The message is stored before the call so that, if aa throws, Initialize can pass this
-        // text to ThrowModuleLoadException.
+        // The message is stored before the call so that, if InitializeDefaultDomain throws,
+        // Initialize can pass this text to ThrowModuleLoadException.
         AssignStringRoot((StringRoot*)This, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        aa();
+        InitializeDefaultDomain();
     }
     [DebuggerStepThrough()]
     internal static unsafe void InitializeUninitializer(LanguageSupport* This)
@@ -153,21 +153,22 @@ internal partial class Module1
     }
     internal static void UninitializeAppDomain()
     {
-        g();
+        RunAppDomainExitList();
     }
     internal static unsafe int UninitializeDefaultDomain(void* unsary)
     {
-        // j runs before any flag is cleared; NativeExitCleanup runs only when cd is set, and cd
-        // and a2 are reset together so a second call skips it.
-        j();
-        bv = false;
-        if (cd)
+        // The process exit list runs before any flag is cleared; NativeExitCleanup runs only when
+        // initializedNativeFromCctor is set, and initializedNativeFromCctor and nativeStartupState
+        // are reset together so a second call skips it.
+        RunProcessExitList();
+        initializedPerProcess = false;
+        if (initializedNativeFromCctor)
         {
             NativeExitCleanup();
-            a2 = 0;
-            cd = false;
+            nativeStartupState = 0;
+            initializedNativeFromCctor = false;
         }
-        bx = false;
+        initializedNative = false;
         return 0;
     }
     [ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
@@ -179,14 +180,15 @@ internal partial class Module1
         // nothing.
         if (domainInitialized != 0 && Interlocked.Exchange(ref domainUninitialized, 1) == 0)
         {
-            // The decrement result is read before g runs, but r runs only after g, and only for
-            // the caller that brought bz to zero. Example: with two domains counted, bz goes 2 to
-            // 1 here and r is skipped.
-            bool num = Interlocked.Decrement(ref bz) == 0;
-            g();
+            // The decrement result is read before RunAppDomainExitList runs, but
+            // UninitializeDefaultDomain runs only after it, and only for the caller that brought
+            // domainCount to zero. Example: with two domains counted, domainCount goes 2 to 1 here
+            // and UninitializeDefaultDomain is skipped.
+            bool num = Interlocked.Decrement(ref domainCount) == 0;
+            RunAppDomainExitList();
             if (num)
             {
-                r();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -199,11 +201,11 @@ internal partial class Module1
             // Undoes the increment made in Initialize. Exceptions raised while cleaning up are
             // wrapped together with the original exception ex, which is null when the original was
             // not an Exception.
-            bool num = Interlocked.Decrement(ref bz) == 0;
+            bool num = Interlocked.Decrement(ref domainCount) == 0;
             UninitializeAppDomain();
             if (num)
             {
-                r();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex3)
@@ -221,7 +223,8 @@ internal partial class Module1
     {
         bool flag = false;
         // The increment and the flag are set in a finally block so that both happen or neither
-        // does, even if the thread is aborted. Cleanup then runs only when bz was actually raised.
+        // does, even if the thread is aborted. Cleanup then runs only when domainCount was actually
+        // raised.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -232,12 +235,12 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref bz);
+                Interlocked.Increment(ref domainCount);
                 flag = true;
             }
-            // If d throws, the message thrown is the string root's latest text, which tells which
-            // stage failed.
-            d(This);
+            // If InitializeStages throws, the message thrown is the string root's latest text, which
+            // tells which stage failed.
+            InitializeStages(This);
         }
         catch (Exception ex)
         {
@@ -299,17 +302,17 @@ internal partial class Module1
     }
     internal unsafe static void RegisterExitCallback()
     {
-        a((delegate*<void>)(&n));
+        AppendToProcessExitList((delegate*<void>)(&ExitCallback));
     }
     [DebuggerStepThrough()]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureGlobalLock()
     {
-        if (!p())
+        if (!IsGlobalLockInitialized())
         {
-            q();
+            InitializeGlobalLock();
         }
-        return p();
+        return IsGlobalLockInitialized();
     }
     [DebuggerStepThrough()]
     internal static unsafe int InitializeProcessExitList()
@@ -324,9 +327,9 @@ internal partial class Module1
         if (EnsureGlobalLock() == flag)
         {
             IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            aj = (delegate*<void>*)hGlobal.ToPointer();
-            ai = aj;
-            ah = 32u;
+            processExitListBegin = (delegate*<void>*)hGlobal.ToPointer();
+            processExitListEnd = processExitListBegin;
+            processExitListSize = 32u;
             result = 1;
         }
         return result;

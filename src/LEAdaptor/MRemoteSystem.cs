@@ -27,7 +27,7 @@ public class MRemoteSystem : IDisposable
         {
             if (bridgeMemory != null)
             {
-                bridge = Module1.a(bridgeMemory, this);
+                bridge = Module1.ConstructStatusBridge(bridgeMemory, this);
             }
             bridgeConstructed = true;
         }
