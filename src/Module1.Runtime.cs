@@ -103,15 +103,15 @@ internal partial class Module1
     }
 
     // The stages of Initialize; each stage stores its own failure message first.
-    static unsafe void InitializeStages(LanguageSupport* This)
+    static unsafe void InitializeStages(LanguageSupport* languageSupport)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
         {
-            InitializeDefaultAppDomain(This);
+            InitializeDefaultAppDomain(languageSupport);
         }
         InitializeAppDomainExitList();
-        InitializeUninitializer(This);
+        InitializeUninitializer(languageSupport);
         domainInitialized = 1;
     }
 

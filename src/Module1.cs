@@ -96,7 +96,7 @@ internal partial class Module1
         // all ones, or when nativeDllMainReason is any value other than 0 or 1.
         return nativeDllMainReason == uint.MaxValue || nativeVcclritReason != uint.MaxValue || (nativeDllMainReason != 1u && nativeDllMainReason != 0u);
     }
-    internal static unsafe int DoNothing(void* unsary)
+    internal static unsafe int DoNothing(void* unused)
     {
         GC.KeepAlive(int.MaxValue);
         return 0;
@@ -136,26 +136,26 @@ internal partial class Module1
     {
         vtablesProgress = 0;
     }
-    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* This)
+    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* languageSupport)
     {
         // The message is stored before the call so that, if InitializeDefaultDomain throws,
         // Initialize can pass this text to ThrowModuleLoadException.
-        AssignStringRoot((StringRoot*)This, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        AssignStringRoot((StringRoot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
     [DebuggerStepThrough()]
-    internal static unsafe void InitializeUninitializer(LanguageSupport* This)
+    internal static unsafe void InitializeUninitializer(LanguageSupport* languageSupport)
     {
         // Stored first so a failure during registration reports this stage rather than an earlier
         // message.
-        AssignStringRoot((StringRoot*)This, "The C++ module failed to load during registration for the unload events.\n");
+        AssignStringRoot((StringRoot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
     internal static void UninitializeAppDomain()
     {
         RunAppDomainExitList();
     }
-    internal static unsafe int UninitializeDefaultDomain(void* unsary)
+    internal static unsafe int UninitializeDefaultDomain(void* unused)
     {
         // The process exit list runs before any flag is cleared; NativeExitCleanup runs only when
         // initializedNativeFromCctor is set, and initializedNativeFromCctor and nativeStartupState
@@ -173,7 +173,7 @@ internal partial class Module1
     }
     [ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Runtime.ConstrainedExecution.PrePrepareMethod()]
-    internal static void DomainUnload(object p0, EventArgs p1)
+    internal static void DomainUnload(object sender, EventArgs e)
     {
         // The domain must have been initialized, and the exchange lets only the first unload event
         // through: domainUninitialized goes from 0 to 1 once, and any later call sees 1 and does
@@ -184,9 +184,9 @@ internal partial class Module1
             // UninitializeDefaultDomain runs only after it, and only for the caller that brought
             // domainCount to zero. Example: with two domains counted, domainCount goes 2 to 1 here
             // and UninitializeDefaultDomain is skipped.
-            bool num = Interlocked.Decrement(ref domainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppDomainExitList();
-            if (num)
+            if (lastDomain)
             {
                 UninitializeDefaultDomain();
             }
@@ -194,23 +194,23 @@ internal partial class Module1
     }
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [DebuggerStepThrough()]
-    internal unsafe static void Cleanup(LanguageSupport* This, Exception ex)
+    internal unsafe static void Cleanup(LanguageSupport* languageSupport, Exception ex)
     {
         try
         {
             // Undoes the increment made in Initialize. Exceptions raised while cleaning up are
             // wrapped together with the original exception ex, which is null when the original was
             // not an Exception.
-            bool num = Interlocked.Decrement(ref domainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             UninitializeAppDomain();
-            if (num)
+            if (lastDomain)
             {
                 UninitializeDefaultDomain();
             }
         }
-        catch (Exception ex3)
+        catch (Exception nestedException)
         {
-            ThrowNestedModuleLoadException(ex, ex3);
+            ThrowNestedModuleLoadException(ex, nestedException);
         }
         catch
         {
@@ -219,16 +219,16 @@ internal partial class Module1
     }
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [DebuggerStepThrough()]
-    internal unsafe static void Initialize(LanguageSupport* This)
+    internal unsafe static void Initialize(LanguageSupport* languageSupport)
     {
-        bool flag = false;
-        // The increment and the flag are set in a finally block so that both happen or neither
-        // does, even if the thread is aborted. Cleanup then runs only when domainCount was actually
-        // raised.
+        bool domainCounted = false;
+        // The increment and domainCounted are set in a finally block so that both happen or
+        // neither does, even if the thread is aborted. Cleanup then runs only when domainCount was
+        // actually raised.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            AssignStringRoot((StringRoot*)This, "The C++ module failed to load.\n");
+            AssignStringRoot((StringRoot*)languageSupport, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -236,67 +236,67 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref domainCount);
-                flag = true;
+                domainCounted = true;
             }
             // If InitializeStages throws, the message thrown is the string root's latest text, which
             // tells which stage failed.
-            InitializeStages(This);
+            InitializeStages(languageSupport);
         }
         catch (Exception ex)
         {
-            if (flag)
+            if (domainCounted)
             {
                 // The counter is rolled back before the load exception is thrown.
-                Cleanup(This, ex);
+                Cleanup(languageSupport, ex);
             }
-            ThrowModuleLoadException(GetStringRoot((StringRoot*)This), ex);
+            ThrowModuleLoadException(GetStringRoot((StringRoot*)languageSupport), ex);
         }
         catch
         {
-            if (flag)
+            if (domainCounted)
             {
-                Cleanup(This, null);
+                Cleanup(languageSupport, null);
             }
-            ThrowModuleLoadException(GetStringRoot((StringRoot*)This), null);
+            ThrowModuleLoadException(GetStringRoot((StringRoot*)languageSupport), null);
         }
     }
-    internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* This)
+    internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
     {
-        ConstructStringRoot((StringRoot*)This);
-        return This;
+        ConstructStringRoot((StringRoot*)languageSupport);
+        return languageSupport;
     }
-    internal unsafe static void DestructLanguageSupport(LanguageSupport* This)
+    internal unsafe static void DestructLanguageSupport(LanguageSupport* languageSupport)
     {
-        DestructStringRoot((StringRoot*)This);
+        DestructStringRoot((StringRoot*)languageSupport);
     }
     [DebuggerStepThrough()]
-    internal static unsafe StringRoot* ConstructStringRoot(StringRoot* TH)
+    internal static unsafe StringRoot* ConstructStringRoot(StringRoot* root)
     {
         // An empty normal handle is allocated up front so AssignStringRoot only has to change its
         // Target. The handle is stored as a 32-bit int, which assumes pointers are 4 bytes.
         IntPtr value = (IntPtr)GCHandle.Alloc(null);
-        *(int*)TH = value.ToInt32();
-        return TH;
+        *(int*)root = value.ToInt32();
+        return root;
     }
     [DebuggerStepThrough()]
-    internal static unsafe void DestructStringRoot(StringRoot* TH)
+    internal static unsafe void DestructStringRoot(StringRoot* root)
     {
         // The slot is zeroed after Free so a stale handle value is not kept.
-        IntPtr intPtr = new IntPtr(*(int*)TH);
+        IntPtr intPtr = new IntPtr(*(int*)root);
         ((GCHandle)intPtr).Free();
-        *(int*)TH = 0;
+        *(int*)root = 0;
     }
     [DebuggerStepThrough()]
-    internal static unsafe StringRoot* AssignStringRoot(StringRoot* TH, string @string)
+    internal static unsafe StringRoot* AssignStringRoot(StringRoot* root, string @string)
     {
-        IntPtr intPtr = new IntPtr(*(int*)TH);
+        IntPtr intPtr = new IntPtr(*(int*)root);
         GCHandle gCHandle = (GCHandle)intPtr;
         gCHandle.Target = @string;
-        return TH;
+        return root;
     }
-    internal static unsafe string GetStringRoot(StringRoot* TH)
+    internal static unsafe string GetStringRoot(StringRoot* root)
     {
-        IntPtr intPtr = new IntPtr(*(int*)TH);
+        IntPtr intPtr = new IntPtr(*(int*)root);
         GCHandle gCHandle = (GCHandle)intPtr;
         return (string)gCHandle.Target;
     }
@@ -353,13 +353,13 @@ internal partial class Module1
         return result;
     }
     [DebuggerStepThrough()]
-    internal static unsafe ValueType GetValueRoot(ValueRoot* TH)
+    internal static unsafe ValueType GetValueRoot(ValueRoot* root)
     {
-        uint num = (uint)(*(int*)TH);
+        uint handle = (uint)(*(int*)root);
         // A zero slot means no handle, so null is returned instead of reading a handle.
-        if (num != 0)
+        if (handle != 0)
         {
-            return (ValueType)((GCHandle)(new IntPtr(num))).Target;
+            return (ValueType)((GCHandle)(new IntPtr(handle))).Target;
         }
         return null;
     }
@@ -375,19 +375,19 @@ internal partial class Module1
         // to its native entry point.
         return (delegate*<void*>)GetCurrentModuleHandle().ResolveMethodHandle((int)(void*)method).GetFunctionPointer().ToPointer();
     }
-    internal static unsafe void RaiseStatusChange(StatusBridge* TH, uint eventType, uint eventID, uint peerID)
+    internal static unsafe void RaiseStatusChange(StatusBridge* bridge, uint eventType, uint eventID, uint peerID)
     {
         // The second 4-byte field of the bridge holds a GCHandle to the owning MRemoteSystem,
         // stored at offset 4.
-        IntPtr intPtr = new IntPtr(*(int*)((byte*)TH + 4));
+        IntPtr intPtr = new IntPtr(*(int*)((byte*)bridge + 4));
         GCHandle gCHandle = (GCHandle)intPtr;
         ((LEAdaptor.MRemoteSystem)gCHandle.Target).raise_OnStatusChange(eventType, eventID, peerID);
     }
     [DebuggerStepThrough()]
-    internal static unsafe void DestructRemoteSystemRoot(RemoteSystemRoot* TH)
+    internal static unsafe void DestructRemoteSystemRoot(RemoteSystemRoot* root)
     {
-        IntPtr intPtr = new IntPtr(*(int*)TH);
+        IntPtr intPtr = new IntPtr(*(int*)root);
         ((GCHandle)intPtr).Free();
-        *(int*)TH = 0;
+        *(int*)root = 0;
     }
 }

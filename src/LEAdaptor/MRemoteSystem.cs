@@ -77,40 +77,40 @@ public class MRemoteSystem : IDisposable
 
     public unsafe int Open(byte localType, uint localID, ushort localPort, uint remoteIPAddress, ushort remotePort, ushort systemType, byte[] authKey)
     {
-        bool flag = default;
+        bool authSupport = default;
         checked
         {
-            byte* ptr = default;
-            int num = default;
+            byte* key = default;
+            int result = default;
             if (authKey != null)
             {
-                flag = true;
+                authSupport = true;
                 // The key is copied into native memory for the duration of the call and freed
                 // right afterwards, whatever the result. An empty array still counts as a key,
-                // because the flag is set.
-                ptr = (byte*)Module1.NewArray((uint)authKey.Length);
-                int num2 = 0;
+                // because authSupport is set.
+                key = (byte*)Module1.NewArray((uint)authKey.Length);
+                int i = 0;
                 if (0 < authKey.Length)
                 {
                     do
                     {
-                        ptr[num2] = authKey[num2];
-                        num2++;
+                        key[i] = authKey[i];
+                        i++;
                     }
-                    while (num2 < authKey.Length);
+                    while (i < authKey.Length);
                 }
             }
             // Only the key and the addressing come from the caller. Every feature flag is off,
             // stateStatus is 1 and the rest are 0. Link establishment starts only when InitPeer
             // returns 0; any other code is returned unchanged.
-            num = Module1.RemoteSystemInitPeer(nativeSystem, localType, localID, localPort, remoteIPAddress, remotePort, systemType, flag, ptr, altUDPTransport: false, voiceSupport: false, dataSupport: false, slaveSupport: false, masterSupport: false, consoleAppSupport: false, monitorSupport: false, csbkSupport: false, remoteProgramSupport: false, 1, 0, 0, 0);
-            if (flag)
+            result = Module1.RemoteSystemInitPeer(nativeSystem, localType, localID, localPort, remoteIPAddress, remotePort, systemType, authSupport, key, altUDPTransport: false, voiceSupport: false, dataSupport: false, slaveSupport: false, masterSupport: false, consoleAppSupport: false, monitorSupport: false, csbkSupport: false, remoteProgramSupport: false, 1, 0, 0, 0);
+            if (authSupport)
             {
-                Module1.DeleteArray(ptr);
+                Module1.DeleteArray(key);
             }
-            if (num != 0)
+            if (result != 0)
             {
-                return num;
+                return result;
             }
             return Module1.RemoteSystemStartLinkEstablishment(nativeSystem);
         }
@@ -127,27 +127,27 @@ public class MRemoteSystem : IDisposable
     {
         checked
         {
-            byte* ptr = default;
+            byte* key = default;
             if (authKey != null)
             {
                 // Here the pointer is passed whenever a key is present, whether or not authSupport
                 // is set. A null authKey passes a null pointer.
-                ptr = (byte*)Module1.NewArray((uint)authKey.Length);
-                int num = 0;
+                key = (byte*)Module1.NewArray((uint)authKey.Length);
+                int i = 0;
                 if (0 < authKey.Length)
                 {
                     do
                     {
-                        ptr[num] = authKey[num];
-                        num++;
+                        key[i] = authKey[i];
+                        i++;
                     }
-                    while (num < authKey.Length);
+                    while (i < authKey.Length);
                 }
             }
-            int result = Module1.RemoteSystemInitPeer(nativeSystem, localType, localID, localPort, remoteIPAddress, remotePort, systemID, authSupport, ptr, altUDPTransport, voiceSupport, dataSupport, slaveSupport, masterSupport, consoleAppSupport, monitorSupport, csbkSupport, remoteProgramSupport, stateStatus, signalingMode, slot1Config, slot2Config);
+            int result = Module1.RemoteSystemInitPeer(nativeSystem, localType, localID, localPort, remoteIPAddress, remotePort, systemID, authSupport, key, altUDPTransport, voiceSupport, dataSupport, slaveSupport, masterSupport, consoleAppSupport, monitorSupport, csbkSupport, remoteProgramSupport, stateStatus, signalingMode, slot1Config, slot2Config);
             if (authKey != null)
             {
-                Module1.DeleteArray(ptr);
+                Module1.DeleteArray(key);
             }
             return result;
         }
