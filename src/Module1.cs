@@ -274,31 +274,26 @@ internal partial class Module1
     {
         // An empty normal handle is allocated up front so AssignStringRoot only has to change its
         // Target. The handle is stored as a 32-bit int, which assumes pointers are 4 bytes.
-        IntPtr value = (IntPtr)GCHandle.Alloc(null);
-        *(int*)root = value.ToInt32();
+        *(int*)root = ((IntPtr)GCHandle.Alloc(null)).ToInt32();
         return root;
     }
     [DebuggerStepThrough()]
     internal static unsafe void DestructStringRoot(StringRoot* root)
     {
         // The slot is zeroed after Free so a stale handle value is not kept.
-        IntPtr intPtr = new IntPtr(*(int*)root);
-        ((GCHandle)intPtr).Free();
+        ((GCHandle)new IntPtr(*(int*)root)).Free();
         *(int*)root = 0;
     }
     [DebuggerStepThrough()]
     internal static unsafe StringRoot* AssignStringRoot(StringRoot* root, string @string)
     {
-        IntPtr intPtr = new IntPtr(*(int*)root);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = @string;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)root);
+        handle.Target = @string;
         return root;
     }
     internal static unsafe string GetStringRoot(StringRoot* root)
     {
-        IntPtr intPtr = new IntPtr(*(int*)root);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        return (string)((GCHandle)new IntPtr(*(int*)root)).Target;
     }
     internal unsafe static void RegisterExitCallback()
     {
@@ -317,17 +312,13 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal static unsafe int InitializeProcessExitList()
     {
-        bool flag = default;
-        int result = default;
-        flag = true;
-        result = 0;
+        int result = 0;
         // Eight-byte slots would fill 128 bytes with 16 entries, so the capacity of 32 assumes
         // 4-byte function pointers. Begin and end start equal, meaning the list is empty. The
         // result is 0 if the lock could not be obtained.
-        if (EnsureGlobalLock() == flag)
+        if (EnsureGlobalLock())
         {
-            IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            processExitListBegin = (delegate*<void>*)hGlobal.ToPointer();
+            processExitListBegin = (delegate*<void>*)Marshal.AllocHGlobal(128).ToPointer();
             processExitListEnd = processExitListBegin;
             processExitListSize = 32u;
             result = 1;
@@ -337,20 +328,15 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal static unsafe int InitializeAppDomainExitList()
     {
-        bool flag = default;
-        int result = default;
-        flag = true;
         // Unlike the process list, this returns 1 even when the lock is not obtained and nothing
         // is allocated.
-        if (EnsureGlobalLock() == flag)
+        if (EnsureGlobalLock())
         {
-            IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            appDomainExitListBegin = (delegate*<void>*)hGlobal.ToPointer();
+            appDomainExitListBegin = (delegate*<void>*)Marshal.AllocHGlobal(128).ToPointer();
             appDomainExitListEnd = appDomainExitListBegin;
             appDomainExitListSize = 32u;
         }
-        result = 1;
-        return result;
+        return 1;
     }
     [DebuggerStepThrough()]
     internal static unsafe ValueType GetValueRoot(ValueRoot* root)
@@ -359,7 +345,7 @@ internal partial class Module1
         // A zero slot means no handle, so null is returned instead of reading a handle.
         if (handle != 0)
         {
-            return (ValueType)((GCHandle)(new IntPtr(handle))).Target;
+            return (ValueType)((GCHandle)new IntPtr(handle)).Target;
         }
         return null;
     }
@@ -379,15 +365,13 @@ internal partial class Module1
     {
         // The second 4-byte field of the bridge holds a GCHandle to the owning MRemoteSystem,
         // stored at offset 4.
-        IntPtr intPtr = new IntPtr(*(int*)((byte*)bridge + 4));
-        GCHandle gCHandle = (GCHandle)intPtr;
-        ((LEAdaptor.MRemoteSystem)gCHandle.Target).raise_OnStatusChange(eventType, eventID, peerID);
+        GCHandle owner = (GCHandle)new IntPtr(*(int*)((byte*)bridge + 4));
+        ((LEAdaptor.MRemoteSystem)owner.Target).raise_OnStatusChange(eventType, eventID, peerID);
     }
     [DebuggerStepThrough()]
     internal static unsafe void DestructRemoteSystemRoot(RemoteSystemRoot* root)
     {
-        IntPtr intPtr = new IntPtr(*(int*)root);
-        ((GCHandle)intPtr).Free();
+        ((GCHandle)new IntPtr(*(int*)root)).Free();
         *(int*)root = 0;
     }
 }

@@ -65,11 +65,10 @@ public class MRemoteSystem : IDisposable
 
     private unsafe void ReleaseNative()
     {
-        NativeRemoteSystem* ptr = nativeSystem;
-        if (ptr != null)
+        if (nativeSystem != null)
         {
-            Module1.DestructRemoteSystem(ptr);
-            Module1.Delete(ptr);
+            Module1.DestructRemoteSystem(nativeSystem);
+            Module1.Delete(nativeSystem);
         }
 
         Module1.Delete(statusBridge);
@@ -197,15 +196,14 @@ public class MRemoteSystem : IDisposable
             // undisposed instance keeps its native blocks.
             if (disposing)
             {
-                NativeRemoteSystem* ptr = nativeSystem;
-                if (ptr != null)
+                if (nativeSystem != null)
                 {
-                    Module1.DestructRemoteSystem(ptr);
-                    Module1.Delete(ptr);
+                    Module1.DestructRemoteSystem(nativeSystem);
+                    Module1.Delete(nativeSystem);
                     nativeSystem = null;
                 }
                 // Nulled so that a second Dispose finds nothing left to free.
-                Module1.Delete((void*)statusBridge);
+                Module1.Delete(statusBridge);
                 statusBridge = null;
             }
         }
