@@ -171,8 +171,8 @@ internal partial class Module1
         initializedNative = false;
         return 0;
     }
-    [ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    [System.Runtime.ConstrainedExecution.PrePrepareMethod()]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [PrePrepareMethod()]
     internal static void DomainUnload(object sender, EventArgs e)
     {
         // The domain must have been initialized, and the exchange lets only the first unload event
@@ -192,7 +192,7 @@ internal partial class Module1
             }
         }
     }
-    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough()]
     internal unsafe static void Cleanup(LanguageSupport* languageSupport, Exception ex)
     {
@@ -217,7 +217,7 @@ internal partial class Module1
             ThrowNestedModuleLoadException(ex, null);
         }
     }
-    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough()]
     internal unsafe static void Initialize(LanguageSupport* languageSupport)
     {
