@@ -92,8 +92,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {
-        // True when nativeDllMainReason is all ones, when nativeVcclritReason is anything other than
-        // all ones, or when nativeDllMainReason is any value other than 0 or 1.
+        // True when nativeDllMainReason is all ones, when nativeVcclritReason is anything other than all ones, or when nativeDllMainReason is any
+        // value other than 0 or 1.
         return nativeDllMainReason == uint.MaxValue || nativeVcclritReason != uint.MaxValue || (nativeDllMainReason != 1u && nativeDllMainReason != 0u);
     }
     internal static unsafe int DoNothing(void* unused)
@@ -138,8 +138,8 @@ internal partial class Module1
     }
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* languageSupport)
     {
-        // The message is stored before the call so that, if InitializeDefaultDomain throws,
-        // Initialize can pass this text to ThrowModuleLoadException.
+        // The message is stored before the call so that, if InitializeDefaultDomain throws, Initialize can pass this
+        // text to ThrowModuleLoadException.
         AssignStringRoot((StringRoot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
@@ -157,9 +157,8 @@ internal partial class Module1
     }
     internal static unsafe int UninitializeDefaultDomain(void* unused)
     {
-        // The process exit list runs before any flag is cleared; NativeExitCleanup runs only when
-        // initializedNativeFromCctor is set, and initializedNativeFromCctor and nativeStartupState
-        // are reset together so a second call skips it.
+        // RunProcessExitList runs before any flag is cleared; NativeExitCleanup runs only when initializedNativeFromCctor is set, and initializedNativeFromCctor
+        // and nativeStartupState are reset together so a second call skips it.
         RunProcessExitList();
         initializedPerProcess = false;
         if (initializedNativeFromCctor)
@@ -180,10 +179,9 @@ internal partial class Module1
         // nothing.
         if (domainInitialized != 0 && Interlocked.Exchange(ref domainUninitialized, 1) == 0)
         {
-            // The decrement result is read before RunAppDomainExitList runs, but
-            // UninitializeDefaultDomain runs only after it, and only for the caller that brought
-            // domainCount to zero. Example: with two domains counted, domainCount goes 2 to 1 here
-            // and UninitializeDefaultDomain is skipped.
+            // The decrement result is read before RunAppDomainExitList runs, but UninitializeDefaultDomain runs only after RunAppDomainExitList, and only for
+            // the caller that brought domainCount to zero. Example: with two domains counted, domainCount goes 2 to
+            // 1 here and UninitializeDefaultDomain is skipped.
             bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppDomainExitList();
             if (lastDomain)
@@ -222,9 +220,8 @@ internal partial class Module1
     internal unsafe static void Initialize(LanguageSupport* languageSupport)
     {
         bool domainCounted = false;
-        // The increment and domainCounted are set in a finally block so that both happen or
-        // neither does, even if the thread is aborted. Cleanup then runs only when domainCount was
-        // actually raised.
+        // The increment and domainCounted are set in a finally block so that both happen or neither
+        // does, even if the thread is aborted. Cleanup then runs only when domainCount was actually raised.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -238,8 +235,8 @@ internal partial class Module1
                 Interlocked.Increment(ref domainCount);
                 domainCounted = true;
             }
-            // If InitializeStages throws, the message thrown is the string root's latest text, which
-            // tells which stage failed.
+            // If InitializeStages throws, the message thrown is the string root's latest text, which tells which
+            // stage failed.
             InitializeStages(languageSupport);
         }
         catch (Exception ex)

@@ -65,10 +65,11 @@ public class MRemoteSystem : IDisposable
 
     private unsafe void ReleaseNative()
     {
-        if (nativeSystem != null)
+        NativeRemoteSystem* ptr = nativeSystem;
+        if (ptr != null)
         {
-            Module1.DestructRemoteSystem(nativeSystem);
-            Module1.Delete(nativeSystem);
+            Module1.DestructRemoteSystem(ptr);
+            Module1.Delete(ptr);
         }
 
         Module1.Delete(statusBridge);
@@ -196,10 +197,11 @@ public class MRemoteSystem : IDisposable
             // undisposed instance keeps its native blocks.
             if (disposing)
             {
-                if (nativeSystem != null)
+                NativeRemoteSystem* ptr = nativeSystem;
+                if (ptr != null)
                 {
-                    Module1.DestructRemoteSystem(nativeSystem);
-                    Module1.Delete(nativeSystem);
+                    Module1.DestructRemoteSystem(ptr);
+                    Module1.Delete(ptr);
                     nativeSystem = null;
                 }
                 // Nulled so that a second Dispose finds nothing left to free.
